@@ -1,0 +1,7 @@
+// Stand-in for the host program's action interface.
+namespace Mivolix.Action
+{
+    public interface IAction
+    {
+    }
+}
