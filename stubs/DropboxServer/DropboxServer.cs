@@ -47,9 +47,8 @@ app.MapPost("/2/files/list_folder", async (HttpRequest request) =>
         new Dictionary<string, string>
         {
             [".tag"] = Directory.Exists(entry) ? "folder" : "file",
-            ["name"] = Path.GetFileName(entry),
             ["path_display"] = path + "/" + Path.GetFileName(entry),
         });
-    return Results.Json(new { entries, cursor = "", has_more = false });
+    return Results.Json(new { entries });
 });
 app.Run(args[0]);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 
 using Mivolix.DropboxAction2;
@@ -35,25 +36,16 @@ namespace DropboxAction2.Tests
             Environment.SetEnvironmentVariable("DROPBOX_SERVER", url);
             Environment.SetEnvironmentVariable("DROPBOX_APP_KEY", "test-app");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(this.home, "config"));
-            if (!Environment.GetEnvironmentVariable("PATH").StartsWith(Stubs))
-            {
-                Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
-            }
+            Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
 
+            // The first start builds the server.
             this.server = Process.Start("dotnet", new[] { "run", Path.Combine(Stubs, "DropboxServer", "DropboxServer.cs"), "--", url, "Alice", appFolder });
             using (var http = new HttpClient())
             {
-                for (var tries = 0; ; tries++)
+                while (!this.server.HasExited &&
+                    !http.PostAsync(url + "/2/users/get_current_account", null).ContinueWith(t => t.IsCompletedSuccessfully).Result)
                 {
-                    try
-                    {
-                        http.PostAsync(url + "/2/users/get_current_account", null).Wait();
-                        break;
-                    }
-                    catch (AggregateException) when (tries < 600)
-                    {
-                        Task.Delay(200).Wait();
-                    }
+                    Thread.Sleep(200);
                 }
             }
         }
