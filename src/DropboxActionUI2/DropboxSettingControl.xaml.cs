@@ -105,10 +105,9 @@ namespace DropboxActionUI2
             // Without a stored token the list keeps its previous contents.
             if (!string.IsNullOrEmpty(this.action.LoadToken()))
             {
-                // Folders is a plain List, so the UI sees new items only through the Folders
-                // notice below.
-                this.Folders.Clear();
-                this.Folders.AddRange(
+                // Folders is a plain List, so a new one is assigned for the Folders notice below
+                // to refresh the combo box.
+                this.Folders = new List<string>(
                     await this.action.ListFolders()
                 );
                 this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Folders"));
@@ -155,7 +154,7 @@ namespace DropboxActionUI2
             this.action.UserName = string.Empty;
             this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("UserName"));
 
-            this.Folders.Clear();
+            this.Folders = new List<string>();
             this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Folders"));
 
             this.SettingsValueChanged?.Invoke(this, EventArgs.Empty);
