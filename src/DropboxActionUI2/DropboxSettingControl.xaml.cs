@@ -10,7 +10,7 @@ using Mivolix.DropboxAction2;
 namespace DropboxActionUI2
 {
     /// <summary>
-    /// DropboxActionSettingControl.xaml の相互作用ロジック
+    /// DropboxSettingControl.xaml の相互作用ロジック
     /// </summary>
     public partial class DropboxSettingControl : UserControl, INotifyPropertyChanged
     {
